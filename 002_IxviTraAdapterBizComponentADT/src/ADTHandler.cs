@@ -5,6 +5,8 @@ using System.Data.Common;
 using System.Text;
 
 using IL.Common;
+using IxviTra.Adapter.ReceiveToScanModel;
+using IxviTra.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 
 namespace IxviTra.Adapter.BizComponent.ADT
@@ -85,6 +87,20 @@ namespace IxviTra.Adapter.BizComponent.ADT
                         return new ADT_A04B02_Handler();
                     case("ADT^A04[B03]"):
                         return new ADT_A04B03_Handler();
+                    case("ADT^A03"):
+                        return new ADT_A03_Handler();
+                    case("ADT^A08[B01]"):
+                        return new ADT_A08B01_Handler();
+                    case("ADT^A08[B02]"):
+                        return new ADT_A08B02_Handler();
+                    case("ADT^A31"):
+                        return new ADT_A31_Handler();
+                    case("ADT^A90"):
+                        return new ADT_A90_Handler();
+                    case("ADT^A91"):
+                        return new ADT_A91_Handler();
+                    case("ADT^A92"):
+                        return new ADT_A92_Handler();
                     default:
                         throw new NotSupportedException(evntType);
                 }
@@ -230,7 +246,29 @@ namespace IxviTra.Adapter.BizComponent.ADT
         /// m is the business key sent in the request body; ID identifies the incoming message and
         /// is used when logging the exchange.
         /// </summary>
-        public abstract void Handler(string m, string ID);
+        public virtual void Handler(string m, string ID) { throw new NotSupportedException(GetType().Name); }
+
+        /// <summary>
+        /// The data-platform handlers' form: m is one page of one data set.
+        /// </summary>
+        public virtual void Handler(TaskMessage m) { throw new NotSupportedException(GetType().Name); }
+
+        /// <summary>
+        /// Queues the same task for the next page (Parameter3 + 1) under a new TaskID, with the
+        /// same type, dates and page size.
+        /// </summary>
+        protected void SetNextTask(TaskMessage m)
+        {
+            string sql = "INSERT INTO TaskMessage(TaskID, TaskType, Parameter1, Parameter2, Parameter3, Reserve3) VALUES(@TaskID,@TaskType,@Parameter1,@Parameter2,@Parameter3,@Reserve3)";
+            DbCommand command = MySqlDataAccess.DBGetSqlStringCommand(ctx, sql);
+            MySqlDataAccess.AddInParameter(ctx, command, "TaskID", DbType.AnsiString, GUIDHelper.NewGUID());
+            MySqlDataAccess.AddInParameter(ctx, command, "TaskType", DbType.AnsiString, m.TaskType);
+            MySqlDataAccess.AddInParameter(ctx, command, "Parameter1", DbType.AnsiString, m.Parameter1);
+            MySqlDataAccess.AddInParameter(ctx, command, "Parameter2", DbType.AnsiString, m.Parameter2);
+            MySqlDataAccess.AddInParameter(ctx, command, "Parameter3", DbType.AnsiString, (int.Parse(m.Parameter3) + 1).ToString());
+            MySqlDataAccess.AddInParameter(ctx, command, "Reserve3", DbType.AnsiString, m.Reserve3);
+            MySqlDataAccess.ExecuteNonQuery(ctx, command);
+        }
 
     }
 }

@@ -40,7 +40,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
             response = ws.TestInterface(head, body);
             MessageHelper.SaveSendMsg(this.Scanctx, ID, "ADT^A01[B04]", head, body, response);
 
-            if (!xmlUtil.isSuccess(response, out message, out detailMsg))
+            if (!xmlUtil.isSuccess(response, ref message, ref detailMsg))
             {
                 // On failure nothing local is touched, and the existing transfer rows remain.
                 throw new Exception(detailMsg);

@@ -248,7 +248,7 @@ CY_Kind=@CY_Kind where patient_zyh=@patient_zyh and patient_id=@patient_id";
         /// </summary>
         /// <param name="icmd"></param>
         /// <param name="xn"></param>
-        private void SetEntity(Database ctx, DbCommand icmd, XmlElement xn)
+        protected void SetEntity(Database ctx, DbCommand icmd, XmlElement xn)
         {
             SqlDataAccess.AddInParameter(Scanctx, icmd, "patient_zyh", DbType.AnsiString, xn.SelectSingleNode("patient_zyh").InnerText);
             SqlDataAccess.AddInParameter(Scanctx, icmd, "patient_id", DbType.AnsiString, xn.SelectSingleNode("patient_id").InnerText);

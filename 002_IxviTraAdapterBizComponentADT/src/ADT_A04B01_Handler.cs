@@ -35,7 +35,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
             // Logged before the success check so failed replies are kept as well.
             MessageHelper.SaveSendMsg(this.Scanctx, ID, "ADT^A04[B01]", head, body, response);
 
-            if (!xmlUtil.isSuccess(response, out message, out detailMsg))
+            if (!xmlUtil.isSuccess(response, ref message, ref detailMsg))
             {
                 throw new Exception(detailMsg);
             }

@@ -31,7 +31,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
             // The exchange is logged even when the reply reports failure.
             MessageHelper.SaveSendMsg(this.Scanctx, ID, "ADT^A04[B03]", head, body, response);
 
-            if (!xmlUtil.isSuccess(response, out message, out detailMsg))
+            if (!xmlUtil.isSuccess(response, ref message, ref detailMsg))
             {
                 throw new Exception(detailMsg);
             }
