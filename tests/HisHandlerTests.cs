@@ -95,7 +95,7 @@ namespace IxviTra.Adapter.Tests
             Db.Exec("INSERT INTO HealthCare.zhuyuan_medical_order(id, medical_order_id) VALUES('ZY9999', 'KEPT')");
             Assert.ThrowsAny<Exception>(() => Handle("ADT^A01[B02]", "ZY9999"));
             Assert.Equal(1, Rows("zhuyuan_medical_order", "id", "ZY9999"));
-            Assert.Equal(1, Rows("zhuyuan_medical_order", "medical_order_id", "KEPT"));
+            Assert.Equal(1, Db.Count("SELECT COUNT(*) FROM HealthCare.zhuyuan_medical_order WHERE id='ZY9999' AND medical_order_id='KEPT'"));
         }
 
         [Fact]
