@@ -125,8 +125,11 @@ namespace ServiceStandIn
             if (!int.TryParse((string)body["page"], out page) || !int.TryParse((string)body["size"], out size) || page < 1 || size < 1)
                 return PlatformReply("300", "page and size must be positive numbers.", null);
             JToken[] pageRows = rows
-                .Where(r => DateTime.Parse((string)r["update_time"], CultureInfo.InvariantCulture) >= begin
-                         && DateTime.Parse((string)r["update_time"], CultureInfo.InvariantCulture) <= end)
+                .Where(r =>
+                {
+                    DateTime updated = DateTime.Parse((string)r["update_time"], CultureInfo.InvariantCulture);
+                    return updated >= begin && updated <= end;
+                })
                 .Skip((page - 1) * size).Take(size).ToArray();
             return PlatformReply("100", "OK", new JObject(new JProperty("total", pageRows.Length), new JProperty("rows", new JArray(pageRows))));
         }
