@@ -53,11 +53,11 @@ namespace IxviTra.Adapter.BizComponent.ADT
             JToken body = root["Body"];
             JToken head = root["Head"];
                 ResponseHead strHead = JsonConvert.DeserializeObject<ResponseHead>(head.ToString()); 
-            JToken dataJson = body["data"];
             // Only AckCode "100" counts as success; any other code throws with the service's
             // message, so nothing is stored and no next task is scheduled.
             if (strHead.AckCode != "100")
                 throw new Exception("返回错误：" + strHead.AckMessage);
+            JToken dataJson = body["data"];
             // The total is compared as text, so an empty page (total "0") stores nothing and ends
             // the chain of tasks.
             if ((string)dataJson["total"] != "0")

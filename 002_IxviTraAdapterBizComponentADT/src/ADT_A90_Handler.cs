@@ -93,12 +93,12 @@ namespace IxviTra.Adapter.BizComponent.ADT
 
             ResponseHead resHead = JsonConvert.DeserializeObject<ResponseHead>(Head_Column.ToString());
 
-            JToken Body_Row = Body_Column["data"];
-
             // AckCode "100" is the only accepted success code. Any other code throws before the
             // body data is read.
             if (resHead.AckCode != "100")
                 throw new Exception("返回错误：" + resHead.AckMessage);
+
+            JToken Body_Row = Body_Column["data"];
 
             // The cast gives "0" for a numeric or a string zero. An empty page ends the chain:
             // nothing is stored and no next task is scheduled.
