@@ -38,10 +38,12 @@ namespace IxviTra.Adapter.Tests
             Assert.Equal(1, Db.Count("SELECT COUNT(*) FROM HealthCare.his_unit WHERE id=@p0 AND name='骨伤科' AND pym='GSK'", Id));
         }
 
-        [Fact]
-        public void UnlistedTypeReturnsErrorTextAndWritesNothing()
+        [Theory]
+        [InlineData("MFN^Z9Z")]
+        [InlineData("MFN^Z3F")]
+        public void TypeWithoutProcessorReturnsErrorTextAndWritesNothing(string type)
         {
-            Assert.NotEqual("", new BizComponent_MFN().DoProcess(Message("骨科", "GK"), "MFN^Z9Z"));
+            Assert.NotEqual("", new BizComponent_MFN().DoProcess(Message("骨科", "GK"), type));
             Assert.Equal(0, Db.Count("SELECT COUNT(*) FROM HealthCare.his_unit WHERE id=@p0", Id));
         }
 

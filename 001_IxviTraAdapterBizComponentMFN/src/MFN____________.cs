@@ -21,8 +21,8 @@ namespace IxviTra.Adapter.BizComponent.MFN
 
         public static MFNBase GetProcessor(string type, Database ctx)
         {
-            // Every listed case falls through to the department processor, so all these types are
-            // handled as department updates.
+            // The department types go to the department processor; the other listed dictionaries
+            // have no processor yet and fail like an unlisted type.
             switch (type)
             {
                 //供应科室
@@ -35,6 +35,7 @@ namespace IxviTra.Adapter.BizComponent.MFN
                 case "MFN_Z1G":
                 case "MFN_Z1H":
                 case "MFN_Z1I":
+                    return new MFN_Z2B_GY_KESHI(ctx);
                 //医师
                 case "MFN_Z3F":
                 //医师类别
@@ -47,6 +48,7 @@ namespace IxviTra.Adapter.BizComponent.MFN
                 //医院项目字典维护更新事件
                 case "MFN_Z8B":
                 case "MFN_Z8C":
+                    throw new NotImplementedException();
                 //供应科室字典维护更新事件
                 case "MFN_Z2B":
                     return new MFN_Z2B_GY_KESHI(ctx);
