@@ -25,8 +25,8 @@ namespace IxviTra.Adapter.BizComponent.MFN
             {
                 // The message type arrives with '^' separators, e.g. "MFN^Z2B" becomes "MFN_Z2B",
                 // the form the processor switch matches.
-                MFNBase Processor = MFNBase.GetProcessor(msgType.Replace('^', '_'), ctx);
-                int i = Processor.Process(m, msgType);
+                MFNBase processor = MFNBase.GetProcessor(msgType.Replace('^', '_'), ctx);
+                processor.Process(m, msgType);
                 return string.Empty;
             }
             catch (Exception ex)

@@ -138,7 +138,6 @@ namespace IxviTra.Adapter.BizComponent.MFN
 							                                    VALUES(@id,
                                                                 @name,
 							                                    @pym)");
-                    OperateXmlUtil xu_insert = new OperateXmlUtil();
                     DbCommand commandInsert = ctx.GetSqlStringCommand(sqlInsert.ToString());
                     // Adds the id, name and pym parameters that both statements bind.
                     Resolving(message, ctx, commandInsert);
@@ -146,12 +145,11 @@ namespace IxviTra.Adapter.BizComponent.MFN
                 }
                 else
                 {
-                    StringBuilder sqlInsert = new StringBuilder();
-                    sqlInsert.Append(@"update dbo.his_unit set name=@name,pym=@pym where id=@id");
-                    OperateXmlUtil xu_insert = new OperateXmlUtil();
-                    DbCommand commandInsert = ctx.GetSqlStringCommand(sqlInsert.ToString());
-                    Resolving(message, ctx, commandInsert);
-                    ctx.ExecuteNonQuery(commandInsert);
+                    StringBuilder sqlUpdate = new StringBuilder();
+                    sqlUpdate.Append(@"update dbo.his_unit set name=@name,pym=@pym where id=@id");
+                    DbCommand commandUpdate = ctx.GetSqlStringCommand(sqlUpdate.ToString());
+                    Resolving(message, ctx, commandUpdate);
+                    ctx.ExecuteNonQuery(commandUpdate);
                 }
                 // Without Complete the write is rolled back when the scope is disposed.
                 ts.Complete();
