@@ -21,35 +21,32 @@ namespace IxviTra.Adapter.BizComponent.ADT
         public override void Handler(string m, string ID)
         
         {
-            string psql = @"insert into dbo.zhuyuan_original(No,patient_zyh,patient_id,RY_DATE,RY_UNIT,RY_BQ,RY_BED,CY_DATE,CY_UNIT,CY_BQ,age,patient_name,Sex,address,JG_DOCT_GH,SZ_DOCT_GH,Nurse_grade,ICD_CODE_RY1,ICD_CODE_RY2,ICD_CODE_RY3,ICD_CODE_RY4,ICD_CODE_CY1,ICD_CODE_CY2,ICD_CODE_CY3,ICD_CODE_CY4,CY_Kind) Value();";
-
             string sendMsg = string.Empty;
             string reply = string.Empty;
-            string replyBody = string.Empty;
+            string messageBody = string.Empty;
             string retCode = string.Empty;
             string retMsg = string.Empty;
             WebService ws = new WebService();
-            OperateXmlUtil t = new OperateXmlUtil();
+            OperateXmlUtil xmlUtil = new OperateXmlUtil();
             string cert = ConfigurationManager.AppSettings["cert"];
 
-            string maId = m;
-            replyBody = t.GetMsgBody(maId);
+            messageBody = xmlUtil.GetMsgBody(m);
 
-            sendMsg = t.GetMsgHead("getInHospCostDetail", cert);
-            reply = ws.TestInterface(sendMsg, replyBody);
+            sendMsg = xmlUtil.GetMsgHead("getInHospCostDetail", cert);
+            reply = ws.TestInterface(sendMsg, messageBody);
 
             // This is logged before the success check, so rejected or failed exchanges are
             // recorded as well.
-            MessageHelper.SaveSendMsg(Scanctx, ID, "ADT^A01[B03]", sendMsg, replyBody, reply);
+            MessageHelper.SaveSendMsg(Scanctx, ID, "ADT^A01[B03]", sendMsg, messageBody, reply);
 
             // isSuccess fills retCode and retMsg from the reply. Only retMsg goes into the
             // exception.
-            if (!t.isSuccess(reply, ref retCode, ref retMsg))
+            if (!xmlUtil.isSuccess(reply, ref retCode, ref retMsg))
             {
                 throw new Exception(retMsg);
             }
 
-            XmlNode root = t.GetContentRootNode(reply);
+            XmlNode root = xmlUtil.GetContentRootNode(reply);
             XmlNodeList lst = root.SelectNodes("//returnContents//returnContent");
             // An empty result leaves the stored cost rows as they are. A reply with no rows never
             // wipes a patient's data.
@@ -64,7 +61,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
                     // instead of adding duplicates.
                     string delSql = "delete from dbo.original_data_zhuyuan where patient_zyh=@patient_zyh";
                     System.Data.Common.DbCommand delCmd = SqlDataAccess.DBGetSqlStringCommand(ctx, delSql);
-                    ctx.AddInParameter(delCmd, "patient_zyh", DbType.String, maId);
+                    ctx.AddInParameter(delCmd, "patient_zyh", DbType.String, m);
                     SqlDataAccess.DBExecuteNonQuery(ctx, delCmd);
 
                     string sql = @"insert into dbo.original_data_zhuyuan(patient_zyh,patient_id,fee_date,order_unit_id,order_doctor_id,exec_unit_id,exec_doctor_id,patient_unit_id,bed_doctor_id,bq_id,bed_id,fee_type_id,fee_type_name,item_id,item_name,item_quantity,price,fee) VALUES(

@@ -20,8 +20,6 @@ namespace IxviTra.Adapter.BizComponent.ADT
         /// <param name="m"></param>
         public override void Handler(string m,string ID)
         {
-            // This value is never executed; sql is reassigned before any command is built.
-            string sql = "insert into dbo.zhuyuan_original(No,patient_zyh,patient_id,RY_DATE,RY_UNIT,RY_BQ,RY_BED,CY_DATE,CY_UNIT,CY_BQ,age,patient_name,Sex,address,JG_DOCT_GH,SZ_DOCT_GH,Nurse_grade,ICD_CODE_RY1,ICD_CODE_RY2,ICD_CODE_RY3,ICD_CODE_RY4,ICD_CODE_CY1,ICD_CODE_CY2,ICD_CODE_CY3,ICD_CODE_CY4,CY_Kind) Value();";
             string response = string.Empty;
             string head = string.Empty;
             string body = string.Empty;
@@ -32,8 +30,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
             OperateXmlUtil xmlUtil = new OperateXmlUtil();
             string cert = ConfigurationManager.AppSettings["cert"];
             
-            string outPatientNo = m;
-            body = xmlUtil.GetMsgBody(outPatientNo);//请求消息体
+            body = xmlUtil.GetMsgBody(m);//请求消息体
             head = xmlUtil.GetMsgHead("getTransInfo", cert);//请求的headMsg
             // The request/response pair is logged below before the success check, so failed calls
             // are recorded too.
@@ -59,9 +56,9 @@ namespace IxviTra.Adapter.BizComponent.ADT
                     // Rows are replaced by the requested number, while inserts take patient_zyh
                     // from each node; if those differ, the old rows are lost and new rows land
                     // under another key.
-                    sql = @"delete from dbo.patient_trans where patient_zyh=@patient_zyh";
+                    string sql = @"delete from dbo.patient_trans where patient_zyh=@patient_zyh";
                     var cmd0 = SqlDataAccess.DBGetSqlStringCommand(this.ctx, sql);
-                    this.ctx.AddInParameter(cmd0, "patient_zyh", DbType.String, outPatientNo);
+                    this.ctx.AddInParameter(cmd0, "patient_zyh", DbType.String, m);
                     SqlDataAccess.DBExecuteNonQuery(this.ctx, cmd0);
                     sql = @"insert into dbo.patient_trans(patient_zyh,patient_id,TRANS_DATE,TRANS_UNIT,TRANS_BQ,TRANS_BED,zk_UNIT,zk_BQ,zk_BED) Values(@patient_zyh,@patient_id,@TRANS_DATE,@TRANS_UNIT,@TRANS_BQ,@TRANS_BED,@zk_UNIT,@zk_BQ,@zk_BED)";
                     foreach (XmlElement node in NodeList)
