@@ -17,7 +17,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
         public override void Handler(TaskMessage m)
         {
             string MessageID = GUIDHelper.NewGUID();
-            var Re = new Restful();
+            var restful = new Restful();
 
 
             string message = "{\"Request\":{\"Head\":{\"LicId\":\"YOUR_LIC_ID\",\"RecAppId\":\"HIS\",\"ContentType\":\"text/json\",\"TranCode\":\"{0}\",\"Timestamp\":\"{5}\",\"OrgId\":\"YOUR_ORG_ID\",\"AppId\":\"YOUR_APP_ID\",\"Version\":\"1.1\",\"ServiceVersion\":\"1.0\",\"RecOrgId\":\"YOUR_ORG_ID\",\"IPAddress\":\"100.100.100.100\",\"AppType\":\"PC\",\"MessageId\":\"{4}\"},\"Body\":{\"end_date\":\"{3}\",\"size\":1,\"begin_date\":\"{2}\",\"page\":\"{6}\",\"patient_no\":\"\",\"patient_name\":\"\",}}}";
@@ -44,7 +44,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
             string Url = ConfigurationManager.AppSettings["Post_url"];
             string result = string.Empty;
 
-            result = Re.Post(Url, JsonConvert.SerializeObject(rootJson));
+            result = restful.Post(Url, JsonConvert.SerializeObject(rootJson));
            
             if (string.IsNullOrWhiteSpace(result))
                 throw new Exception("无返回数据," + result);
@@ -52,11 +52,11 @@ namespace IxviTra.Adapter.BizComponent.ADT
             JToken root = responseJson["Response"];
             JToken body = root["Body"];
             JToken head = root["Head"];
-                ResponseHead strHead = JsonConvert.DeserializeObject<ResponseHead>(head.ToString()); 
+            ResponseHead resHead = JsonConvert.DeserializeObject<ResponseHead>(head.ToString()); 
             // Only AckCode "100" counts as success; any other code throws with the service's
             // message, so nothing is stored and no next task is scheduled.
-            if (strHead.AckCode != "100")
-                throw new Exception("返回错误：" + strHead.AckMessage);
+            if (resHead.AckCode != "100")
+                throw new Exception("返回错误：" + resHead.AckMessage);
             JToken dataJson = body["data"];
             // The total is compared as text, so an empty page (total "0") stores nothing and ends
             // the chain of tasks.
@@ -65,7 +65,7 @@ namespace IxviTra.Adapter.BizComponent.ADT
 
                 // RequiresNew commits this insert in its own transaction, apart from any ambient
                 // one, before the next task is scheduled.
-                using (TransactionScope Scope1 = new TransactionScope(TransactionScopeOption.RequiresNew))
+                using (TransactionScope scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
                     string sql = @"INSERT INTO TaskResponse(TaskID, TaskType, `Status`, Content, ErrNm, ResolvingMsg, ResolvingTime, RemarkContent) 
 VALUES(@TaskID,@TaskType,1,@Content,0,null,null,@RemarkContent)";
@@ -78,7 +78,7 @@ VALUES(@TaskID,@TaskType,1,@Content,0,null,null,@RemarkContent)";
                     // be traced.
                     MySqlDataAccess.AddInParameter(ctx, command, "RemarkContent", DbType.AnsiString, JsonConvert.SerializeObject(rootJson));
                     MySqlDataAccess.ExecuteNonQuery(ctx, command);
-                    Scope1.Complete();
+                    scope.Complete();
                 }
                 // This runs after the scope is disposed, so the next task is scheduled only once
                 // the result row has committed.
