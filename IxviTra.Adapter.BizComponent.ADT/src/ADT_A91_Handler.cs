@@ -44,35 +44,35 @@ namespace IxviTra.Adapter.BizComponent.ADT
             // Every path selected below must exist in this template. Otherwise SelectToken returns
             // null and the Replace call throws.
             JToken token = JToken.Parse(json);
-            var set = new string[] { "Request", "Head", "Timestamp" };
-            var cha = token.SelectToken(string.Join(".", set));
-            cha.Replace(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            var path = new string[] { "Request", "Head", "Timestamp" };
+            var field = token.SelectToken(string.Join(".", path));
+            field.Replace(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-            set = new string[] { "Request", "Head", "TranCode" };
-            cha = token.SelectToken(string.Join(".", set));
-            cha.Replace("v_invoice_info");
+            path = new string[] { "Request", "Head", "TranCode" };
+            field = token.SelectToken(string.Join(".", path));
+            field.Replace("v_invoice_info");
 
-            set = new string[] { "Request", "Head", "MessageId" };
-            cha = token.SelectToken(string.Join(".", set));
-            cha.Replace(messageid);
+            path = new string[] { "Request", "Head", "MessageId" };
+            field = token.SelectToken(string.Join(".", path));
+            field.Replace(messageid);
 
-            set = new string[] { "Request", "Body", "end_date" };
-            cha = token.SelectToken(string.Join(".", set));
-            cha.Replace(m.Parameter2);
+            path = new string[] { "Request", "Body", "end_date" };
+            field = token.SelectToken(string.Join(".", path));
+            field.Replace(m.Parameter2);
             
-            set = new string[] { "Request", "Body", "begin_date" };
-            cha = token.SelectToken(string.Join(".", set));
-            cha.Replace(m.Parameter1);
+            path = new string[] { "Request", "Body", "begin_date" };
+            field = token.SelectToken(string.Join(".", path));
+            field.Replace(m.Parameter1);
 
-            set = new string[] { "Request", "Body", "page" };
-            cha = token.SelectToken(string.Join(".", set));
-            cha.Replace(m.Parameter3);
+            path = new string[] { "Request", "Body", "page" };
+            field = token.SelectToken(string.Join(".", path));
+            field.Replace(m.Parameter3);
 
-            set = new string[] { "Request", "Body", "size" };
-            cha = token.SelectToken(string.Join(".", set));
+            path = new string[] { "Request", "Body", "size" };
+            field = token.SelectToken(string.Join(".", path));
             // The template's numeric size of 1 is replaced by whatever Reserve3 holds, so the page
             // size is taken from the task.
-            cha.Replace(m.Reserve3);
+            field.Replace(m.Reserve3);
 
 
             string Post_url = ConfigurationManager.AppSettings["Post_url"];
@@ -88,21 +88,21 @@ namespace IxviTra.Adapter.BizComponent.ADT
             JObject jobject = JObject.Parse(strJson);
             JToken jToken = jobject["Response"];
 
-            JToken Body_Column = jToken["Body"];
-            JToken Head_Column = jToken["Head"];
+            JToken body = jToken["Body"];
+            JToken head = jToken["Head"];
 
-            ResponseHead resHead = JsonConvert.DeserializeObject<ResponseHead>(Head_Column.ToString());
+            ResponseHead resHead = JsonConvert.DeserializeObject<ResponseHead>(head.ToString());
 
             // AckCode "100" is the only accepted success code. Any other code throws before the
             // body data is read.
             if (resHead.AckCode != "100")
                 throw new Exception("返回错误：" + resHead.AckMessage);
 
-            JToken Body_Row = Body_Column["data"];
+            JToken data = body["data"];
 
             // The cast gives "0" for a numeric or a string zero. An empty page ends the chain:
             // nothing is stored and no next task is scheduled.
-            if ((string)Body_Row["total"] != "0")
+            if ((string)data["total"] != "0")
             {
                 // RequiresNew commits the insert apart from any ambient transaction. The row
                 // therefore stays even if SetNextTask later fails.
