@@ -1,6 +1,6 @@
 // Stand-in for Enterprise Library's Database over plain ADO.NET. Each call opens its own connection
 // and closes it, so it enlists in the ambient TransactionScope. MariaDB stands in for SQL Server:
-// CreateCommand is the one place that maps the T-SQL forms that the job paths use.
+// CreateCommand is the one place that maps the T-SQL forms that the handlers' queries use.
 using System.Data;
 using System.Data.Common;
 using System.Text.RegularExpressions;
